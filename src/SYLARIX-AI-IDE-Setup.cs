@@ -264,8 +264,14 @@ namespace ObbeRel
         {
             // WScript.Shell is created through its ProgID and used through dynamic, so no interop
             // assembly is needed and member calls are resolved at run time.
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
-            dynamic shell = Activator.CreateInstance(t);
+            // Where ProgID activation is not available (Mono), the stand-in from stubs/ is used.
+            dynamic shell;
+            try {
+                Type t = Type.GetTypeFromProgID("WScript.Shell");
+                shell = Activator.CreateInstance(t);
+            } catch (NotImplementedException) {
+                shell = new WScriptShell();
+            }
             dynamic shortcut = shell.CreateShortcut(lnkPath);
             shortcut.TargetPath = targetPath;
             shortcut.WorkingDirectory = workDir;
