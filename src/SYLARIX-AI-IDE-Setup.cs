@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -113,6 +114,8 @@ namespace ObbeRel
             installBtn = new Button(){Text = "Установить", Location = new Point(290, 270), Size = new Size(105, 30), BackColor = Color.FromArgb(14, 165, 233), ForeColor = Color.White, FlatStyle = FlatStyle.Flat};
             cancelBtn = new Button(){Text = "Отмена", Location = new Point(402, 270), Size = new Size(86, 30), FlatStyle = FlatStyle.Flat};
             cancelBtn.Click += (s, e) => Close();
+            // The title-bar close is refused too while an install runs and has not finished.
+            FormClosing += (s, e) => { if (!cancelBtn.Enabled && progress.Value < 100) e.Cancel = true; };
 
             // The async lambda lets the click return at once, so the form keeps responding while
             // the files are unpacked.
@@ -132,7 +135,7 @@ namespace ObbeRel
         async Task DoInstall()
         {
             // Both buttons stay disabled while the install runs, so a second click cannot start a
-            // second install or close the form partway through.
+            // second install or close the form partway through (FormClosing checks Cancel).
             installBtn.Enabled = false;
             cancelBtn.Enabled = false;
 
@@ -143,6 +146,10 @@ namespace ObbeRel
             try {
                 statusLbl.Text = "Распаковка файлов программы...";
                 progress.Value = 15;
+
+                // A folder that already holds files may hold the user's own ones.
+                bool keepFolder = Directory.Exists(targetDir) && Directory.EnumerateFileSystemEntries(targetDir).Any();
+                var installedFiles = new List<string>();
 
                 // Awaiting Task.Run rethrows any exception from the worker on the UI thread, where
                 // the catch below handles it.
@@ -176,6 +183,7 @@ namespace ObbeRel
                                     // Existing files are overwritten, so installing again into the
                                     // same folder replaces the earlier files.
                                     entry.ExtractToFile(destPath, true);
+                                    installedFiles.Add(destPath);
                                 }
                             }
                         }
@@ -193,9 +201,9 @@ namespace ObbeRel
                 // Shortcuts via WScript.Shell COM object
                 string appExe = Path.Combine(targetDir, "SYLARIX-AI-IDE.exe");
                 
+                string desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SYLARIX AI IDE.lnk");
                 if (desktopChk.Checked)
                 {
-                    string desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SYLARIX AI IDE.lnk");
                     CreateShortcut(desktopLnk, appExe, targetDir);
                 }
 
@@ -211,17 +219,33 @@ namespace ObbeRel
 
                 // Create uninstall script
                 string uninstPath = Path.Combine(targetDir, "Uninstall.bat");
+                // In a folder that held files before the install, the script deletes only the
+                // unpacked files, the folders they leave empty and itself, not the whole folder.
+                string removeInstalled = "";
+                string removeFolder = "rmdir /S /Q \"" + targetDir.Replace("%", "%%") + "\"";
+                if (keepFolder) {
+                    int targetLength = Path.GetFullPath(targetDir).Length;
+                    var folders = new HashSet<string>();
+                    foreach (string file in installedFiles) {
+                        removeInstalled += "del /F /Q \"" + file.Replace("%", "%%") + "\" >nul 2>&1\r\n";
+                        for (string d = Path.GetDirectoryName(file); d.Length > targetLength; d = Path.GetDirectoryName(d)) folders.Add(d);
+                    }
+                    foreach (string d in folders.OrderByDescending(d => d.Length)) removeInstalled += "rmdir \"" + d.Replace("%", "%%") + "\" >nul 2>&1\r\n";
+                    removeFolder = "del /F /Q \"" + uninstPath.Replace("%", "%%") + "\" & rmdir \"" + targetDir.Replace("%", "%%") + "\"";
+                }
                 // The script stops the running program, deletes the registry key and the
                 // shortcuts, and then starts a separate cmd. That cmd waits two seconds before
                 // deleting the install folder, which also holds the script itself. Percent signs
-                // in the path are doubled so that cmd does not read them as variable references.
+                // in the paths are doubled so that cmd does not read them as variable references.
+                // cmd /c drops only the outer quotes, so the folder keeps its own single quotes.
                 File.WriteAllText(uninstPath,
                     "@echo off\r\n" +
                     "taskkill /F /IM SYLARIX-AI-IDE.exe >nul 2>&1\r\n" +
                     "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SYLARIX_AI_IDE\" /f >nul 2>&1\r\n" +
-                    "del \"%USERPROFILE%\\Desktop\\SYLARIX AI IDE.lnk\" >nul 2>&1\r\n" +
+                    "del \"" + desktopLnk.Replace("%", "%%") + "\" >nul 2>&1\r\n" +
                     "rmdir /S /Q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\SYLARIX AI IDE\" >nul 2>&1\r\n" +
-                    "start \"\" cmd /c \"timeout /t 2 >nul & rmdir /S /Q \"\"" + targetDir.Replace("%", "%%") + "\"\"\"\r\n");
+                    removeInstalled +
+                    "start \"\" cmd /c \"timeout /t 2 >nul & " + removeFolder + "\"\r\n");
 
                 // Register HKCU Uninstall key
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\SYLARIX_AI_IDE"))

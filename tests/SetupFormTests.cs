@@ -155,12 +155,22 @@ public class SetupFormTests : IDisposable
     }
 
     [Fact]
-    public void UninstallScriptNamesFolderWithPercentDoubled()
+    public void UninstallScriptRemovesOwnFolderButOnlyInstalledFilesFromAUsedOne()
     {
-        string dir = Path.Combine(temp, "100%app");
+        string dir = Path.Combine(temp, "100% app");
         Install(dir);
         string script = File.ReadAllText(Path.Combine(dir, "Uninstall.bat"));
-        Assert.Contains("rmdir /S /Q \"\"" + dir.Replace("%", "%%") + "\"\"\"", script);
+        Assert.EndsWith("& rmdir /S /Q \"" + dir.Replace("%", "%%") + "\"\"\r\n", script);
+
+        string used = Path.Combine(temp, "my tools");
+        Directory.CreateDirectory(used);
+        File.WriteAllText(Path.Combine(used, "notes.txt"), "mine");
+        Install(used);
+        script = File.ReadAllText(Path.Combine(used, "Uninstall.bat"));
+        Assert.DoesNotContain("rmdir /S /Q \"" + used, script);
+        Assert.DoesNotContain("notes.txt", script);
+        Assert.Contains("del /F /Q \"" + Path.Combine(used, "SYLARIX-AI-IDE.exe") + "\"", script);
+        Assert.EndsWith("& rmdir \"" + used + "\"\"\r\n", script);
     }
 
     [Fact]
