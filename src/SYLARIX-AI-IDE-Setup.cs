@@ -222,27 +222,27 @@ namespace ObbeRel
                 // In a folder that held files before the install, the script deletes only the
                 // unpacked files, the folders they leave empty and itself, not the whole folder.
                 string removeInstalled = "";
-                string removeFolder = "rmdir /S /Q \"" + targetDir.Replace("%", "%%") + "\"";
+                string removeFolder = "rmdir /S /Q " + CmdPath(targetDir);
                 if (keepFolder) {
                     int targetLength = Path.GetFullPath(targetDir).Length;
                     var folders = new HashSet<string>();
                     foreach (string file in installedFiles) {
-                        removeInstalled += "del /F /Q \"" + file.Replace("%", "%%") + "\" >nul 2>&1\r\n";
+                        removeInstalled += "del /F /Q " + CmdPath(file) + " >nul 2>&1\r\n";
                         for (string d = Path.GetDirectoryName(file); d.Length > targetLength; d = Path.GetDirectoryName(d)) folders.Add(d);
                     }
-                    foreach (string d in folders.OrderByDescending(d => d.Length)) removeInstalled += "rmdir \"" + d.Replace("%", "%%") + "\" >nul 2>&1\r\n";
-                    removeFolder = "del /F /Q \"" + uninstPath.Replace("%", "%%") + "\" & rmdir \"" + targetDir.Replace("%", "%%") + "\"";
+                    foreach (string d in folders.OrderByDescending(d => d.Length)) removeInstalled += "rmdir " + CmdPath(d) + " >nul 2>&1\r\n";
+                    removeFolder = "del /F /Q " + CmdPath(uninstPath) + " & rmdir " + CmdPath(targetDir);
                 }
                 // The script stops the running program, deletes the registry key and the
                 // shortcuts, and then starts a separate cmd. That cmd waits two seconds before
                 // deleting the install folder, which also holds the script itself. Percent signs
-                // in the paths are doubled so that cmd does not read them as variable references.
+                // in the path are doubled so that cmd does not read them as variable references.
                 // cmd /c drops only the outer quotes, so the folder keeps its own single quotes.
                 File.WriteAllText(uninstPath,
                     "@echo off\r\n" +
                     "taskkill /F /IM SYLARIX-AI-IDE.exe >nul 2>&1\r\n" +
                     "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SYLARIX_AI_IDE\" /f >nul 2>&1\r\n" +
-                    "del \"" + desktopLnk.Replace("%", "%%") + "\" >nul 2>&1\r\n" +
+                    "del " + CmdPath(desktopLnk) + " >nul 2>&1\r\n" +
                     "rmdir /S /Q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\SYLARIX AI IDE\" >nul 2>&1\r\n" +
                     removeInstalled +
                     "start \"\" cmd /c \"timeout /t 2 >nul & " + removeFolder + "\"\r\n");
@@ -302,6 +302,12 @@ namespace ObbeRel
             // The ",0" suffix selects the first icon resource inside the target executable.
             shortcut.IconLocation = targetPath + ",0";
             shortcut.Save();
+        }
+
+        // Quotes a path for Uninstall.bat, with its percent signs doubled.
+        static string CmdPath(string path)
+        {
+            return "\"" + path.Replace("%", "%%") + "\"";
         }
     }
 }
